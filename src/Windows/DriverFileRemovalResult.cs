@@ -1,0 +1,3 @@
+namespace Minetra.Windows;
+
+internal sealed record DriverFileRemovalResult(bool Complete, int Remaining, bool RestartRequired);
