@@ -21,6 +21,9 @@ static class AdaptiveLayout
 	}
 }
 
+/// <summary>Where one step of the journey stands.</summary>
+public enum JourneyStepState { Pending, Active, Completed, Failed, NotRun }
+
 /// <summary>Small live presentation state for the guided five-step visual journey.</summary>
 public sealed class JourneyStep : System.ComponentModel.INotifyPropertyChanged
 {

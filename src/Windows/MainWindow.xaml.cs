@@ -304,7 +304,7 @@ public partial class MainWindow : Window
                 var client = new Kx85Preferences(settings);
                 client.ValidateInputs(InputRules.Name(UserName.Text), secret);
                 personalChecks = await client.VerifyForCurrentUserAsync(
-                    settings.PrinterName, UserName.Text.Trim(), secret);
+                    settings.PrinterName, UserName.Text.Trim(), secret, CancellationToken.None);
             }
             finally { Array.Clear(secret); }
 

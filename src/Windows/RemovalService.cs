@@ -15,7 +15,7 @@ internal static class RemovalService
     {
         RemovalStorage.Validate();
         return PowerShellBackend.RunAsync<RemovalPlan>(
-            new { Command = "PlanRemoval", Settings = settings, ForceRemoval = forceRemoval },
+            new { Operation = "PlanRemoval", Settings = settings, ForceRemoval = forceRemoval },
             CancellationToken.None);
     }
 
