@@ -30,7 +30,8 @@ public enum ErrorCode
     SpoolerStopped,
     PreferencesUnsupported,
     DriverVersionConflict,
-    ElevationCancelled
+    ElevationCancelled,
+    PrintJobsPending
 }
 
 public sealed class InstallerException : Exception
@@ -75,6 +76,7 @@ public static class Messages
         ErrorCode.PreferencesUnsupported => "Il driver selezionato non consente di salvare Job Accounting e stampa privata.",
         ErrorCode.DriverVersionConflict => "È installata un'altra versione del driver: usa prima Rimuovi completamente, le risorse condivise sono protette.",
         ErrorCode.ElevationCancelled => "L'autorizzazione amministrativa non è stata concessa.",
+        ErrorCode.PrintJobsPending => "Ci sono lavori di stampa in coda: attendi che terminino o annullali, poi riprova.",
         _ => "Si è verificato un errore imprevisto."
     };
 }
