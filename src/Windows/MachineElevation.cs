@@ -62,7 +62,10 @@ public static class MachineElevation
         timeout.CancelAfter(TimeSpan.FromMinutes(10));
         try
         {
-            await pipe.WaitForConnectionAsync(timeout.Token);
+            var connection = pipe.WaitForConnectionAsync(timeout.Token);
+            if (await Task.WhenAny(connection, elevated.WaitForExitAsync(timeout.Token)) != connection)
+                throw new InstallerException(ErrorCode.WorkerStart);
+            await connection;
             await WriteAsync(pipe, request, timeout.Token);
             var reply = await ReadAsync<MachineReply>(pipe, timeout.Token);
             await elevated.WaitForExitAsync(timeout.Token);

@@ -37,6 +37,16 @@ public class BackendTests
     }
 
     [Fact]
+    public async Task CaptureReadsThePublicStateAndTwoCapturesCompareEqual()
+    {
+        using var spooler = new Spooler(ports: Port, drivers: Driver);
+        var first = await ReadOnlyVerification.RunAsync(Settings);
+        Assert.Equal((0, true, true, null), (first.TargetQueueCount, first.DriverPresent, first.DriverVersionMatches, first.PortCorrect));
+        Assert.Contains("Driver KX previsto: verificato", first.ToItalian());
+        Assert.Equal(first, await ReadOnlyVerification.RunAsync(Settings));
+    }
+
+    [Fact]
     public async Task PreviewRetainsADriverAnotherQueueUses()
     {
         using var spooler = new Spooler("[" + Queue(Settings.PrinterName, Kx85Preferences.AuthorComment) + "," + Queue("Ufficio", "") + "]", Port, Driver);
@@ -44,7 +54,7 @@ public class BackendTests
         Assert.True(plan.CanProceed);
         Assert.Equal(Settings.PrinterName, Assert.Single(plan.QueuesToRemove!).Name);
         Assert.Equal(["Ufficio"], plan.DriverUsedBy);
-        Assert.Equal(["Ufficio"], plan.PortUsedBy);
+        Assert.Equal(["Ufficio"], plan.PortUsedBy!);
         Assert.False(plan.DriverRemovable);
         Assert.Empty(plan.DriverRegistrations!);
         Assert.Empty(plan.PortsToRemove!);
