@@ -16,6 +16,14 @@ internal sealed record NativeReadback(
 
 internal static class Kx85NativeReadback
 {
+    /// <summary>A saved access code that the driver uses means the job asks for no password.</summary>
+    internal static bool? PromptDisabled(string useAccessCodeState) => useAccessCodeState switch
+    {
+        "On" or "true" or "1" => true,
+        "Off" or "false" or "0" => false,
+        _ => null
+    };
+
     /// <summary>Reads the current user's DEVMODE (level 9) through the driver's own PrintTicket conversion.</summary>
     internal static NativeReadback Read(string queue, string name, string code)
     {
@@ -40,14 +48,8 @@ internal static class Kx85NativeReadback
             var row = PersonalReadbackReader.Read(stream, "User");
             stream.Position = 0;
             var requested = PersonalReadbackReader.CompareRequestedCode(stream, "User", code);
-            bool? noPrompt = row.UseAccessCodeState switch
-            {
-                "On" or "true" or "1" => true,
-                "Off" or "false" or "0" => false,
-                _ => null
-            };
             return new NativeReadback(nameMatches, row.AccountingMode == "UseSpecificID",
-                requested.AccountMatchesRequested == true, noPrompt, requested.PrivateMatchesRequested);
+                requested.AccountMatchesRequested == true, PromptDisabled(row.UseAccessCodeState), requested.PrivateMatchesRequested);
         }
         finally
         {

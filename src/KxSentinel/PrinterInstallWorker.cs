@@ -57,7 +57,7 @@ static class PrinterInstallWorker
  static (bool Account,bool Storage,uint Mode,bool? Prompt,bool Mono) Check(PrintTicket ticket,string code)
  {
   using var xml=ticket.GetXmlStream();var row=PersonalReadbackReader.Read(xml,"Worker");xml.Position=0;var requested=PersonalReadbackReader.CompareRequestedCode(xml,"Worker",code);
-  bool? prompt=row.UseAccessCodeState switch{"On" or "true" or "1"=>false,"Off" or "false" or "0"=>true,_=>null};uint mode=row.StorageMode=="PrivatePrint"?PrivatePrint:OtherStorage;
+  bool? prompt=!Kx85NativeReadback.PromptDisabled(row.UseAccessCodeState);uint mode=row.StorageMode=="PrivatePrint"?PrivatePrint:OtherStorage;
   return (row.AccountingMode=="UseSpecificID"&&requested.AccountMatchesRequested==true,mode==PrivatePrint&&requested.PrivateMatchesRequested==true&&prompt==false,mode,prompt,ticket.OutputColor==OutputColor.Monochrome);
  }
  static bool Holds((bool Account,bool Storage,uint Mode,bool? Prompt,bool Mono) seen)=>seen.Account&&seen.Storage&&seen.Mono;
