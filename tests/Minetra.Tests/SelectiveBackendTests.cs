@@ -63,7 +63,7 @@ public class SelectiveBackendTests
         Task<MachineReply> Run(string fingerprint) => PowerShellBackend.RunAsync<MachineReply>(new
         {
             Operation = "RemoveSelected", Settings,
-            Request = new MachineRequest(Settings.PlanFingerprint, "", "", "RemoveSelected", fingerprint, QueueIds: ids)
+            Request = new MachineRequest(Settings.PlanFingerprint, "", "", "RemoveSelected", fingerprint, DriverVersion: Settings.DriverVersion, QueueIds: ids)
         }, CancellationToken.None);
 
         Assert.Equal(ErrorCode.RemovalNotApproved, (await Run(new string('0', 64))).Code);

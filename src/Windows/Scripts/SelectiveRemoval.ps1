@@ -102,7 +102,8 @@ function Invoke-MinetraSelectivePlan($Request) { (Get-MinetraSelectiveRemovalPla
 
 function Invoke-MinetraRemoveSelected($Request) {
     $r = $Request.Request
-    if (-not $r.ConfigFingerprint -or $r.ConfigFingerprint -ne $Request.Settings.PlanFingerprint) { Stop-MinetraOperation 'RemovalNotApproved' 'Configuration' }
+    $script:MinetraStep = 'Configuration'
+    Assert-MinetraConfiguration $Request
     $script:MinetraStep = 'Removal'
     $data = Get-MinetraSelectiveRemovalPlan $Request $r.QueueIds 'RemovalNotApproved'
     $plan = $data.Plan
