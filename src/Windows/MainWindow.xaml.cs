@@ -445,7 +445,7 @@ public partial class MainWindow : Window
                     : "")
                 + (result.RestartRequired ? "\nWindows richiede un riavvio: il ripristino non è ancora completo." : "");
             DebugSummary.Text = text;
-            events.Record(Stage.UninstallComplete);
+            events.Record(Stage.UninstallComplete, result.Complete ? null : ErrorCode.UninstallIncomplete);
             var incomplete = !result.Complete;
             LogState.Text = incomplete ? "DA CONTROLLARE" : "COMPLETATO";
             SetStatus(incomplete ? "Ripristino non ancora completo" : "Ripristino completo verificato",

@@ -31,7 +31,7 @@ public static class PowerShellBackend
   var readOutputTask=process.StandardOutput.ReadToEndAsync(token);
   var readErrorTask=process.StandardError.ReadToEndAsync(token);
   await process.StandardInput.WriteAsync(JsonSerializer.Serialize(new{Code=code,Request=JsonSerializer.Serialize(input)}));process.StandardInput.Close();
-  await process.WaitForExitAsync();
+  try{await process.WaitForExitAsync(token);}catch(OperationCanceledException){process.Kill(true);throw;}
   var output=await readOutputTask;await readErrorTask;
   if(output.Length>4194304)throw new InstallerException(ErrorCode.InvalidHelperPayload);
   try{using var document=JsonDocument.Parse(output);

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Minetra.Core;
 using Minetra.Windows;
 using Xunit;
@@ -66,6 +69,32 @@ public class BackendTests
         using var spooler = new Spooler();
         var error = await Assert.ThrowsAsync<InstallerException>(() => PowerShellBackend.RunAsync<SystemState>(new { Operation = "Format", Settings }, CancellationToken.None));
         Assert.Equal(ErrorCode.InvalidHelperPayload, error.Code);
+    }
+
+    [Fact]
+    public async Task CancellingStopsAHelperThatHangs()
+    {
+        using var spooler = new Spooler();
+        var stuck = Path.Combine(spooler.Folder, "stuck");
+        Process.Start("mkfifo", stuck)!.WaitForExit();
+        Environment.SetEnvironmentVariable("MINETRA_SPOOLER_STATE", stuck);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        var run = PowerShellBackend.RunAsync<SystemState>(new { Operation = "Inspect", Settings }, cancel.Token);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public async Task ProbeReachesTheHostAndATimeoutIsAnUnreachablePort()
+    {
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(0);
+        var printer = Settings with { PortNumber = ((IPEndPoint)listener.LocalEndPoint!).Port, MaximumProbeTimeoutSeconds = 1 };
+        var machine = new WindowsMachine(printer);
+        Assert.True((await machine.ResolveAndProbeAsync(printer, CancellationToken.None)).Reachable);
+        // The first connection fills the backlog, never accepted: the next probe gets no answer.
+        var error = await Assert.ThrowsAsync<InstallerException>(() => machine.ResolveAndProbeAsync(printer, CancellationToken.None));
+        Assert.Equal(ErrorCode.PortUnreachable, error.Code);
     }
 
     [Fact]
