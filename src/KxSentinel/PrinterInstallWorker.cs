@@ -18,7 +18,7 @@ static class PrinterInstallWorker
 {
  const string Psf="http://schemas.microsoft.com/windows/2003/08/printing/printschemaframework",Psk="http://schemas.microsoft.com/windows/2003/08/printing/printschemakeywords",Kx="http://schemas.kyocera.com/printers/KxDriver/v_1_0_";
  /// <summary>WorkerResult codes, not DEVMODE values: storage 3 = private print, 0 = any other mode; colour 2 = black and white, 1 = colour.</summary>
- const uint PrivatePrint=3,OtherStorage=0,BlackAndWhite=2,Colour=1;
+ internal const uint PrivatePrint=3,OtherStorage=0,BlackAndWhite=2,Colour=1;
 
  internal static int Run(PrinterSettings settings)
  {

@@ -12,7 +12,7 @@ namespace Minetra.Windows;
 /// <summary>Runs the spooler changes in an elevated copy of this program, over a named pipe.</summary>
 public static class MachineElevation
 {
-    private const int Limit = 4194304;
+    internal const int Limit = 4194304;
 
     public static MachineStep LastStep { get; private set; }
 

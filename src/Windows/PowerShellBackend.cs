@@ -33,7 +33,7 @@ public static class PowerShellBackend
   await process.StandardInput.WriteAsync(JsonSerializer.Serialize(new{Code=code,Request=JsonSerializer.Serialize(input)}));process.StandardInput.Close();
   try{await process.WaitForExitAsync(token);}catch(OperationCanceledException){process.Kill(true);throw;}
   var output=await readOutputTask;await readErrorTask;
-  if(output.Length>4194304)throw new InstallerException(ErrorCode.InvalidHelperPayload);
+  if(output.Length>MachineElevation.Limit)throw new InstallerException(ErrorCode.InvalidHelperPayload);
   try{using var document=JsonDocument.Parse(output);
    if(document.RootElement.ValueKind==JsonValueKind.Object&&document.RootElement.TryGetProperty("Ok",out var ok)&&ok.ValueKind==JsonValueKind.False){
     var reply=JsonSerializer.Deserialize<MachineReply>(output,Options);
