@@ -5,8 +5,8 @@ using System.Security.Principal;
 using Minetra.Core;
 using Minetra.KxSentinel;
 using System.Net.Sockets;
-namespace Minetra.Windows;public sealed class WindowsMachine(PrinterSettings settings):IWindowsMachine{private PrinterSettings printerSettings=settings;
- public Task<SystemState> InspectAsync(CancellationToken token)=>PowerShellBackend.RunAsync<SystemState>(new{Operation="Inspect",Settings=printerSettings},token);
+namespace Minetra.Windows;public sealed class WindowsMachine(PrinterSettings settings):IWindowsMachine{
+ public Task<SystemState> InspectAsync(CancellationToken token)=>PowerShellBackend.RunAsync<SystemState>(new{Operation="Inspect",Settings=settings},token);
  public async Task<Endpoint> ResolveAndProbeAsync(PrinterSettings s,CancellationToken token){using var cts=CancellationTokenSource.CreateLinkedTokenSource(token);cts.CancelAfter(TimeSpan.FromSeconds(s.MaximumProbeTimeoutSeconds));var hosts=await System.Net.Dns.GetHostAddressesAsync(s.IpAddress,cts.Token);foreach(var host in hosts){using TcpClient client=new();using var attempt=CancellationTokenSource.CreateLinkedTokenSource(token);attempt.CancelAfter(TimeSpan.FromSeconds(s.MaximumProbeTimeoutSeconds));try{await client.ConnectAsync(host,s.PortNumber,attempt.Token);}catch(SocketException){continue;}catch(OperationCanceledException)when(!token.IsCancellationRequested){continue;}if(client.Connected)return new Endpoint(s.IpAddress,s.PortNumber,s.PortName,true,s.PlanFingerprint);}throw new InstallerException(ErrorCode.PortUnreachable);}
  public Task EnsureAsync(PrinterSettings s,Endpoint endpoint,InstallationPlan plan,CancellationToken token){
   var pendingQueue=false;
